@@ -56,6 +56,16 @@ namespace AMSVendingMachine
     }
 
     /// <summary>
+    /// The standard CRC-16/CCITT start values that <see cref="Crc16Ccitt"/> begins with.
+    /// </summary>
+    public enum InitialCrcValue
+    {
+        Zeros = 0x0000,
+        NonZero1 = 0xFFFF,
+        NonZero2 = 0x1D0F,
+    }
+
+    /// <summary>
     /// Table-driven CRC-16/CCITT checksum calculator (polynomial 0x1021).
     /// </summary>
     public class Crc16Ccitt
