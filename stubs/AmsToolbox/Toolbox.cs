@@ -56,7 +56,7 @@ namespace AmsToolbox
         /// <summary>
         /// Item count of each motor, by motor number (row*10 + column - 1).
         /// </summary>
-        public Dictionary<int, int> Motors { get; private set; }
+        public Dictionary<int, int> Motors { get; }
 
         /// <summary>
         /// Every line the plug-in has sent with a good CRC, in order.
