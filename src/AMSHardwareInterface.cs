@@ -98,6 +98,7 @@ namespace AMSVendingMachine
 
         public void Dispose()
         {
+            Port?.Dispose();
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace AMSVendingMachine
                                     motorCounter--;
                                 }
 
-                                if (motorCounter > i)
+                                if (motorCounter >= i)
                                 {
                                     motorCounter = 0;
                                 }

@@ -82,11 +82,14 @@ namespace AMSVendingMachine.Tests
         [Fact]
         public void IssueFromAGroupedBinVendsFromTheMotorItsQuantitySelects()
         {
-            STATION.Get("1-3-4-G3").BinCapacity = 30;
+            STATION.Get("1-3-4-G3").BinCapacity = 32;
             var machine = Start("33=1 34=1 35=1", "1-3-4-G3");
             Assert.True(machine.Issue("1-3-4-G3", 1, 25));
             Assert.Equal(0, toolbox.Motors[35]);
             Assert.Equal("VEND_NOW*35", toolbox.Received.Last());
+            // 31 of 32 is past the group's three shares of 10, so it goes back to its first motor.
+            Assert.True(machine.Issue("1-3-4-G3", 1, 31));
+            Assert.Equal("VEND_NOW*33", toolbox.Received.Last());
         }
 
         [Fact]
