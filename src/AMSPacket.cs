@@ -23,10 +23,7 @@ namespace AMSVendingMachine
             var i = 0;
             var j = 0;
             byte data;
-            UInt32 crc;
-
-            crc = 0;
-            i = 0;
+            UInt32 crc = 0;
 
             while (i < input.Length)
             {
@@ -396,7 +393,6 @@ namespace AMSVendingMachine
         /// <returns>Response from vending machine</returns>
         private static AMSResponse Send(AMSHardwareInterface sender, byte[] buffer, int readTimeout)
         {
-            var comPort = sender.ComPort;
             var response = string.Empty;
             // Port must exist, so this throws a NullReferenceException outside the try block if
             // Initialize did not run or debug mode is on.
@@ -443,9 +439,9 @@ namespace AMSVendingMachine
                 {
                     // ACK
                     // Get the response
-                    port.NewLine = new string((char)0x03, 1);
-                    var tryAgain = Properties.Settings.Default.GetCribSettings(sender.Crib, typeof(AMSMachine)) as Properties.Settings;
-                    var attemptsAllowed = tryAgain.ReadTry;
+                    port.NewLine = new string((char)ETX, 1);
+                    var settings = Properties.Settings.Default.GetCribSettings(sender.Crib, typeof(AMSMachine)) as Properties.Settings;
+                    var attemptsAllowed = settings.ReadTry;
                     var readSuccess = false;
                     // Let the loop read maxReadTry times until it times out waiting for a response from AMS Sensor
                     for (int i = attemptsAllowed; ((!readSuccess) && (i > 0)); i--)
@@ -457,9 +453,9 @@ namespace AMSVendingMachine
                             port.ReadByte();
                             readSuccess = true;
                         }
-                        catch (TimeoutException b)
+                        catch (TimeoutException ex)
                         {
-                            MachineManager.OnLogEvent(sender, "Timeout exception: {0}", b);
+                            MachineManager.OnLogEvent(sender, "Timeout exception: {0}", ex);
                             readSuccess = false;
                         }
                     }
