@@ -22,21 +22,20 @@ namespace AMSVendingMachine
                 return -1;
             }
 
-            var binLocation = cribBin;
             MachineManager.OnLogEvent(null, "Attempting to parse crib-bin {0}", cribBin);
             // The expected shape is prefix-row-column with an optional fourth group/width field,
             // for example "x-3-4" giving motor 33. Empty segments are dropped before the count is
             // checked.
-            var splitString = binLocation.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+            var splitString = cribBin.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
             // We expect the length to be at least 3 in length, but lets check to see if grouped or single - double wide
             if (splitString.Length != 3 && splitString.Length != 4)
             {
                 return -1;
             }
-            int j, k;
-            if (int.TryParse(splitString[1], out j))
+            int row, column;
+            if (int.TryParse(splitString[1], out row))
             {
-                if (int.TryParse(splitString[2], out k))
+                if (int.TryParse(splitString[2], out column))
                 {
                     // handle grouped parsing for determining the motor to spin
                     // We need to start with the starting indication bin when the user picks up.
@@ -49,9 +48,8 @@ namespace AMSVendingMachine
                             // The code expects the form "xW2" or "x2" and reads the wide flag from
                             // index 1 and the count after it. A shorter field, or non-digits,
                             // throws.
-                            var isWide = widthCount[0];
-                            var w = 0;
-                            var i = 0;
+                            var wide = 0;
+                            var motorsInGroup = 0;
 
                             // valid W stuff
                             // w0, W0 no wide
@@ -59,50 +57,50 @@ namespace AMSVendingMachine
                             // W1-3, w1-3/5 refers to wider
                             if (widthCount[1] == 'W' || widthCount[1] == 'w')
                             {
-                                w = 1;
-                                i = int.Parse(widthCount.Substring(2));
+                                wide = 1;
+                                motorsInGroup = int.Parse(widthCount.Substring(2));
                             }
                             else
                             {
-                                i = int.Parse(widthCount.Substring(1));
+                                motorsInGroup = int.Parse(widthCount.Substring(1));
                             }
 
-                            if (i <= 0)
+                            if (motorsInGroup <= 0)
                             {
-                                i = 1;
+                                motorsInGroup = 1;
                             }
 
-                            // For grouped bins spread over i motors, motorsToCheck is the quantity
-                            // per motor. For example, a capacity of 32 over 3 motors gives 10 per
+                            // For grouped bins spread over motorsInGroup motors, quantityPerMotor is
+                            // the quantity per motor. For example, a capacity of 32 over 3 motors gives 10 per
                             // motor, so a current quantity of 25 gives 25/10 = 2 and the selection
                             // moves two motors along.
-                            if (i > 1)
+                            if (motorsInGroup > 1)
                             {
                                 // crib maxBinHoldQty / quantity
                                 // c 32 / 10 = 3
                                 // c   4 / 2 = 2
                                 // c   5 / 3 = 1
                                 STATION station = STATION.Get(cribBin);
-                                int motorsToCheck, whichDataPos, motorCounter;
+                                int quantityPerMotor, currentBinQty, motorCounter;
 
-                                int qtyMultiplier = station.BinCapacity.GetValueOrDefault();
+                                int binCapacity = station.BinCapacity.GetValueOrDefault();
 
-                                // motorsToCheck holds the amount of motors ATR will check to exhaust the quantity input
-                                motorsToCheck = qtyMultiplier / i;
-                                if (motorsToCheck == 0)
+                                // quantityPerMotor holds the share of the bin's capacity that each motor of the group holds
+                                quantityPerMotor = binCapacity / motorsInGroup;
+                                if (quantityPerMotor == 0)
                                 {
-                                    motorsToCheck = 1;
+                                    quantityPerMotor = 1;
                                 }
 
-                                // keeping track of the total quantity issued, so we move to the next grouped bin/motorWithinRow if currentTotalItemsIssued = qtyMultiplier
-                                whichDataPos = AMSMachine._currentBinQty;
+                                // keeping track of the total quantity issued, so we move to the next grouped bin/motorWithinRow if currentTotalItemsIssued = binCapacity
+                                currentBinQty = AMSMachine._currentBinQty;
 
                                 // how many motors we are going to have to check
-                                motorCounter = whichDataPos / motorsToCheck;
+                                motorCounter = currentBinQty / quantityPerMotor;
 
                                 // if there is a remainder it implies a misc quantity that can be issued
-                                // adjusting whichDataPos so that we do not skip the grouped bin/motor number
-                                if ((whichDataPos % motorsToCheck) == 0)
+                                // adjusting motorCounter so that we do not skip the grouped bin/motor number
+                                if ((currentBinQty % quantityPerMotor) == 0)
                                 {
                                     // An exact multiple means the current motor's share is
                                     // finished without spilling into the next. For example, 20/10
@@ -110,7 +108,7 @@ namespace AMSVendingMachine
                                     motorCounter--;
                                 }
 
-                                if (motorCounter >= i)
+                                if (motorCounter >= motorsInGroup)
                                 {
                                     motorCounter = 0;
                                 }
@@ -123,36 +121,36 @@ namespace AMSVendingMachine
                                 // Start moving to the next motor depending on the quantity
                                 for (int count = 0; count < motorCounter; count++)
                                 {
-                                    k++;
+                                    column++;
 
                                     // if wide, we need to skip another motor number
-                                    if (w != 0)
+                                    if (wide != 0)
                                     {
-                                        k++;
+                                        column++;
                                     }
 
                                     // 10 is the rightmost motor
-                                    if (k > 10)
+                                    if (column > 10)
                                     {
-                                        k = 1;
-                                        j = j - 1;
+                                        column = 1;
+                                        row = row - 1;
                                     }
                                 }
 
-                                // some error checking to fix j.
-                                if (j < 1)
+                                // some error checking to fix row.
+                                if (row < 1)
                                 {
-                                    j = 1;
+                                    row = 1;
                                 }
                             }
                         }
                     }
 
-                    // k needs to start with 0, so decrement. ie. A4 should be mtr#: 3
-                    j = j * 10;
-                    k = k - 1;
-                    MachineManager.OnLogEvent(null, "We've decided that cribbin {0} is actually motor # {1}", cribBin, j + k);
-                    return j + k;
+                    // column needs to start with 0, so decrement. ie. A4 should be mtr#: 3
+                    row = row * 10;
+                    column = column - 1;
+                    MachineManager.OnLogEvent(null, "We've decided that cribbin {0} is actually motor # {1}", cribBin, row + column);
+                    return row + column;
                 }
             }
             return -1;
