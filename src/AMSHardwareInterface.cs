@@ -122,7 +122,7 @@ namespace AMSVendingMachine
         {
             // The hardware address is the crib-bin string itself (see
             // GetHardwareAddressFromCribBin), so this cast assumes a string was passed.
-            var binSelection = ((string)hardwareAddress);
+            var binSelection = (string)hardwareAddress;
             // True on successful completion
             return AMSPacket.VendNow(this, binSelection);
         }

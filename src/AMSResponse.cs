@@ -70,7 +70,7 @@ namespace AMSVendingMachine
     /// </summary>
     public class Crc16Ccitt
     {
-        const ushort poly = 4129;
+        const ushort poly = 0x1021;
         ushort initialValue;
         ushort[] table = new ushort[256];
 
