@@ -70,9 +70,9 @@ namespace AMSVendingMachine
                                 motorsInGroup = 1;
                             }
 
-                            // For grouped bins spread over motorsInGroup motors, quantityPerMotor is
-                            // the quantity per motor. For example, a capacity of 32 over 3 motors gives 10 per
-                            // motor, so a current quantity of 25 gives 25/10 = 2 and the selection
+                            // For grouped bins spread over motorsInGroup motors, quantityPerMotor is the
+                            // quantity per motor. For example, a capacity of 32 over 3 motors gives 10
+                            // per motor, so a current quantity of 25 gives 25/10 = 2 and the selection
                             // moves two motors along.
                             if (motorsInGroup > 1)
                             {
